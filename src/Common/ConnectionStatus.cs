@@ -1,0 +1,4 @@
+namespace cyteTra.Common
+{
+    public delegate void ConnectionStatus(object sender, ConnectionStatusEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace cyteTra.Common
+{
+    public interface IInfo
+    {
+        object this[string property] { get; }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using cyteTra.Common;
+using System.Data;
+using System.Data.SqlClient;
+using System.Collections.Generic;
+
+namespace cyteTra.MiddleTier
+{
+   /// <summary>
+   /// Sends entities with business classes through the entity layer and all others to the inner
+   /// persistence manager.
+   /// </summary>
+   internal class GeneralPersistenceManager : MarshalByRefObject, IPersistenceManager
+   {
+      IRootEntityMetadata _metadata;
+      ServerEntityManager sem;
+      public DataSet GetData(IRootEntityMetadata metadata, DataSet dsParameters, bool Wrapped, Guid SessionID)
+      {
+         // The entity manager is built from the metadata of the first call and then reused.
+         // Metadata from later calls only reaches the fallback manager.
+         if (sem == null)
+         {
+            _metadata = metadata;
+            sem = new ServerEntityManager(_metadata);
+         }
+         if (Util.HasBODefined(_metadata, new List<string>())) //business classes defined for the entity
+         {
+            EntityBaseParam param = new EntityBaseParam();
+            param.metadata = _metadata;
+            // Only the first row of the first parameter table is used.
+            param.SetData(dsParameters.Tables[0].Rows[0]);
+            IEntityBase eb;
+
+            if (Wrapped)
+               eb = sem.GetEntities(param);
+            else
+               eb = sem.GetEntity(param);
+
+            // Null when no entity was found.
+            if (eb == null)
+               return null;
+            return ((EntityBase)eb).GetDataSet();
+         }
+         else
+            return sem.PersistenceManager.GetData(metadata, dsParameters, Wrapped, SessionID);
+      }
+
+      public Exception SaveData(IRootEntityMetadata metadata, DataSet dsData, out DataSet dsOut, bool wrapped)
+      {
+         IRootEntityMetadata rootMetadata = metadata;
+         ServerEntityManager sem = new ServerEntityManager(rootMetadata);
+         if (!Util.HasBODefined(rootMetadata, new List<string>()))
+            return sem.PersistenceManager.SaveData(metadata, dsData, out dsOut, wrapped);
+         EntityBase ptEntityBase;
+         if (wrapped)
+            ptEntityBase = sem.CreateEntityCollection(dsData);
+         else
+            ptEntityBase = sem.CreateRootEntity(dsData.Tables[rootMetadata.MainDataTable]);
+         // Marked as changed so that Save treats the root as changed.
+         ptEntityBase._changed = true;
+         try
+         {
+            ptEntityBase.Save();
+         }
+         catch (Exception exception)
+         {
+            // On failure the caller gets its own DataSet back together with the exception.
+            dsOut = dsData;
+            return exception;
+         }
+         dsOut = ptEntityBase.GetDataSet();
+         return null;
+      }
+
+      public void CloseSession(Guid SessionID)
+      {
+         // There is nothing to close if GetData never ran on this instance.
+         if (sem == null)
+            return;
+         sem.PersistenceManager.CloseSession(SessionID);
+         return;
+      }
+   }
+}
