@@ -2,7 +2,6 @@ using System.Collections;
 
 using cyteTra.Common;
 using cyteTra.Security.Roles;
-using cyteTra.Security.Authorization;
 using cyteTra.MiddleTier;
 
 namespace cyteTra.Common

@@ -11,12 +11,8 @@ using System.Runtime.Remoting.Messaging;
 using System.Threading;
 
 using cyteTra.Common;
-using cyteTra.Constants;
-using cyteTra.Control;
 using cyteTra.MiddleTier;
 using cyteTra.Security;
-using cyteTra.Utilities;
-using cyteTra.ExceptionHandling;
 using cyteTra.Security.Roles;
 
 #endregion

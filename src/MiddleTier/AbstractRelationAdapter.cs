@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using cyteTra.Common;
-using cyteTra.Metadata;
 
 namespace cyteTra.MiddleTier {
    #region class AbstractRelationAdapter

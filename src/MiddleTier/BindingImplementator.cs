@@ -97,9 +97,9 @@ namespace cyteTra.MiddleTier
             ListChangedType changedType;
             // Any change other than an add or a remove, such as a field edit, is reported as
             // ItemChanged.
-            if (e.ChangeType == CollectionChangeType.ItemAdded)
+            if (e.ChangeType == CollectionChangeType.Add)
                 changedType = ListChangedType.ItemAdded;
-            else if (e.ChangeType == CollectionChangeType.ItemRemoved)
+            else if (e.ChangeType == CollectionChangeType.Remove)
                 changedType = ListChangedType.ItemDeleted;
             else
                 changedType = ListChangedType.ItemChanged;

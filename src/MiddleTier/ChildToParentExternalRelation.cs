@@ -12,7 +12,7 @@ namespace cyteTra.MiddleTier
 		{
 			// A newly added parent has no stored children to query, so a fresh wrapper is used
 			// instead.
-			if (this._parentEntity.State == cyteTra.Common.EntityState.Added)
+			if (this._parentEntity.State == EntityState.Added)
 				_wrapper = new EntityBaseWrapper(this._relMetadata.Child.Name);
 			else
 			{

@@ -7,7 +7,6 @@ using System.Transactions;
 
 using cyteTra.Common;
 
-using cyteTra.Metadata;
 using cyteTra;
 
 namespace cyteTra.MiddleTier {

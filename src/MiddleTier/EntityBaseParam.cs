@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Minotia.EP.Adapters;
 using cyteTra.Common;
 using System.ComponentModel;
 using System.Transactions;

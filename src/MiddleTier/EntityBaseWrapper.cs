@@ -349,7 +349,11 @@ namespace cyteTra.MiddleTier
 
 			public IReadOnlyListDictionary<ID, IEntityBase> Select(EntityState state)
 			{
-				return this;
+				IListDictionary<ID, IEntityBase> selected = new ListDictionary<ID, IEntityBase>();
+				foreach (IEntityBase ieb in _list)
+					if ((ieb.State & state) != 0)
+						selected.Add(ieb.ID, ieb);
+				return new ReadOnlyListDictionary<ID, IEntityBase>(selected);
 			}
 			#endregion
 			#region events

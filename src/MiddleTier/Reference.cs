@@ -67,7 +67,7 @@ namespace cyteTra.MiddleTier {
 		public void Save(bool beforeParent){
 			// A cascade delete acts only in the pass after the parent, and only when the parent is
 			// marked deleted.
-			if((_refMetadata.PersistenceOptions & PersistenceOptions.ReferenceCascadeDeletesToChild ) > 0
+			if((_refMetadata.PersistenceOptions & PersistenceOptions.CascadeDelete ) > 0
 				&& _parentEntity.State == EntityState.Deleted && !beforeParent){
 				if(!IsReferenceLoaded)
 					//if we're doing an explicit delete on the parent, there was no
@@ -90,7 +90,7 @@ namespace cyteTra.MiddleTier {
 			if(_parentEntity.State == EntityState.Added || _parentEntity.State == EntityState.Modified){
 				//update the parent field before saving it, so that the parent
 				//updates with the correct parent FK
-				if(beforeParent && (_refMetadata.PersistenceOptions & PersistenceOptions.ReferenceSaveChildBeforeParent) > 0){
+				if(beforeParent && (_refMetadata.PersistenceOptions & PersistenceOptions.CascadeSave) > 0){
 					//save
 					_entity.DoSave(); 
 					_parentEntity.Fields[_refMetadata.ParentField].Value = _entity.Fields[_refMetadata.ChildField].Value;

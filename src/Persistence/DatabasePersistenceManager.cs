@@ -7,7 +7,6 @@ using cyteTra.DataDef;
 using cyteTra.AdapterRepository;
 using System.Security.Permissions;
 using cyteTra.MiddleTier;
-using MinoTia.Security.Authorization.DataClassification;
 using System.Collections.Generic;
 using MinoTia.Security.Authorization.ContextWriter;
 using System.Runtime.Remoting.Messaging;
