@@ -2,11 +2,14 @@ using System;
 
 namespace cyteTra.Common
 {
-    public interface IBaseChangedEventArgs<T>
+    /// <summary>
+    /// Covariant, so the arguments of any change pass where those of a change of object are wanted.
+    /// </summary>
+    public interface IBaseChangedEventArgs<out T>
     {
     }
 
-    public interface IBaseChangingEventArgs<T>
+    public interface IBaseChangingEventArgs<out T>
     {
         bool Cancel { get; set; }
     }

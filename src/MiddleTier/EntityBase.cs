@@ -258,12 +258,12 @@ namespace cyteTra.MiddleTier {
       }
 
       internal virtual void referenceChanged<T>(string referenceName, EntityChangedEventArgs<T> cargs) {
-         RaiseEntityChanged<IEntityBase>(cargs, ChangeReason.ReferenceChanged);
+         RaiseEntityChanged<object>(cargs, ChangeReason.ReferenceChanged);
          setChanged<IEntityBase>(cargs, ChangeReason.ReferenceChanged);
       }
 
       internal virtual void referenceChanging<T>(string referenceName, EntityChangingEventArgs<T> cargs) {
-         RaiseEntityChanging<IEntityBase>(cargs, ChangeReason.ReferenceChanged);
+         RaiseEntityChanging<object>(cargs, ChangeReason.ReferenceChanged);
          if (cargs.Cancel) return;
          setChanging<IEntityBase>(cargs, ChangeReason.ReferenceChanged);
       }
