@@ -124,6 +124,8 @@ namespace cyteTra.DM
 		public void Logout()
 		{
 			DMServerInstance.Logout();
+			// The session is over, so a later Login signs in again.
+			_sessionID = 0;
 		}
 
 
