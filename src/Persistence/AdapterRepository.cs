@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Infoworld.Configuration;
@@ -10,7 +11,7 @@ namespace cyteTra.AdapterRepository
 {
     /// <summary>
     /// The SqlDataAdapters of the entity DataSets, read from the data file that the
-    /// AdapterRepository setting names. Per DataSet type name and table it holds the select, insert,
+    /// AdapterRepository setting names, relative to the program's folder. Per DataSet type name and table it holds the select, insert,
     /// update and delete SQL, and per DataSet the number of its Connection setting:
     /// <code>
     /// &lt;adapters&gt;
@@ -28,7 +29,7 @@ namespace cyteTra.AdapterRepository
 
         private AdapterRepository()
         {
-            _document.Load(ConfigurationManager.ServiceAppSettings["AdapterRepository"]);
+            _document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.ServiceAppSettings["AdapterRepository"]));
         }
 
         public static AdapterRepository Instance()

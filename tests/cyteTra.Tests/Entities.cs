@@ -16,6 +16,7 @@ namespace cyteTra.Tests
     [COClass(typeof(Order)), COClass("OrderLines", typeof(OrderLine))]
     [Reference("Customer", "Customer", "CustomerID", "Order", "CustomerID")]
     [ChildEntity("Notes", "Note", "OrderID", "Order", "OrderID")]
+    [Serializable]
     public class OrderDS : DataSet
     {
         public OrderDS()
@@ -40,6 +41,7 @@ namespace cyteTra.Tests
         protected OrderDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
+    [Serializable]
     public class OrderParamDS : DataSet
     {
         public OrderParamDS()
@@ -68,7 +70,8 @@ namespace cyteTra.Tests
     {
     }
 
-    [EntityName("Customer"), MainDataTable("Customers")]
+    [EntityName("Customer"), MainDataTable("Customers"), Parameters(typeof(CustomerParamDS)), BOClass(typeof(CustomerBO))]
+    [Serializable]
     public class CustomerDS : DataSet
     {
         public CustomerDS()
@@ -83,7 +86,39 @@ namespace cyteTra.Tests
         protected CustomerDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
+    [Serializable]
+    public class CustomerParamDS : DataSet
+    {
+        public CustomerParamDS()
+        {
+            Tables.Add("Parameters").Columns.Add("CustomerID", typeof(int));
+        }
+
+        protected CustomerParamDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+
+    // The server's business class of a customer: it runs where the server saves.
+    public class CustomerBO : EntityBase
+    {
+        protected override void OnValidating(CancelMessageEventArgs cea)
+        {
+            if (State != EntityState.Deleted && ((string)Fields["Name"].Value).Trim() == "")
+            {
+                cea.Cancel = true;
+                cea.Message = "A customer needs a name";
+            }
+        }
+
+        protected override void OnSaving()
+        {
+            if (State != EntityState.Deleted)
+                Fields["Name"].Value = ((string)Fields["Name"].Value).Trim();
+        }
+    }
+
     [EntityName("Note"), MainDataTable("Notes"), Parameters(typeof(NoteParamDS))]
+    [Reference("Author", "Customer", "CustomerID", "CustomerID", "Note", "AuthorID", PersistenceOptions.All)]
+    [Serializable]
     public class NoteDS : DataSet
     {
         public NoteDS()
@@ -94,11 +129,14 @@ namespace cyteTra.Tests
             notes.PrimaryKey = new DataColumn[] { id };
             notes.Columns.Add("OrderID", typeof(int));
             notes.Columns.Add("Text", typeof(string));
+            notes.Columns.Add("AuthorID", typeof(int));
         }
 
         protected NoteDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
+    [IDName("NoteID")]
+    [Serializable]
     public class NoteParamDS : DataSet
     {
         public NoteParamDS()
@@ -109,8 +147,33 @@ namespace cyteTra.Tests
         protected NoteParamDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 
+    // Saved in the order the attribute gives, every row tried and the errors reported together.
+    [EntityName("Shipment"), MainDataTable("Shipments"), DataSetSaveOrder("ShipmentItems,Shipments"), BulkErrorReporting]
+    [Serializable]
+    public class ShipmentDS : DataSet
+    {
+        public ShipmentDS()
+        {
+            DataTable shipments = Tables.Add("Shipments");
+            DataColumn id = shipments.Columns.Add("ShipmentNo", typeof(int));
+            id.DefaultValue = 0;
+            shipments.PrimaryKey = new DataColumn[] { id };
+            shipments.Columns.Add("Destination", typeof(string));
+            DataTable items = Tables.Add("ShipmentItems");
+            DataColumn itemID = items.Columns.Add("ItemID", typeof(int));
+            itemID.AutoIncrement = true;
+            items.PrimaryKey = new DataColumn[] { itemID };
+            items.Columns.Add("ShipmentNo", typeof(int));
+            items.Columns.Add("Quantity", typeof(int));
+            Relations.Add("Shipments_Items", id, items.Columns["ShipmentNo"]);
+        }
+
+        protected ShipmentDS(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+
     // Read-only: the rows come from a client persistence manager.
     [EntityName("Country"), MainDataTable("Countries"), PersistenceManager(typeof(CountryList))]
+    [Serializable]
     public class CountryDS : DataSet
     {
         public CountryDS()
@@ -135,6 +198,7 @@ namespace cyteTra.Tests
 
     // Derived from Order.
     [EntityName("RushOrder"), MainDataTable("RushOrders"), BaseEntity("Order", "OrderID", "OrderID")]
+    [Serializable]
     public class RushOrderDS : DataSet
     {
         public RushOrderDS()

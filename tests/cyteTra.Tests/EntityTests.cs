@@ -28,7 +28,7 @@ namespace cyteTra.Tests
             Assert.Same(manager, MTServices.Instance["Order"]);
             IMTModuleManager module = new TestModuleManager();
             module.BOServerName = "local";
-            Assert.Equal(new[] { "Country", "Customer", "Note", "Order", "RushOrder" }, module.EntityList.OrderBy(n => n));
+            Assert.Equal(new[] { "Country", "Customer", "Note", "Order", "RushOrder", "Shipment" }, module.EntityList.OrderBy(n => n));
             Exception e = Assert.Throws<Exception>(() => MTServices.Instance["Invoice"]);
             Assert.Contains("Invoice", e.Message);
         }
