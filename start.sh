@@ -4,7 +4,6 @@
 # beside it. Runs until stopped with Ctrl-C, which stops both.
 set -euo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 for project in example/Client/Client.csproj server/DMServerHost.csproj stubs/SqlServer/SqlServerStandIn.csproj; do
   dotnet build -v q -nologo "$project" >/dev/null
 done

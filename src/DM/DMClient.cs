@@ -292,6 +292,9 @@ namespace cyteTra.DM
 		/// <returns>A new transaction from the server</returns>
 		public ITransaction GetNewTransaction()
 		{
+			// Mono deadlocks when SqlConnection's type is first set up while the proxy of the
+			// transaction's connection is made, so it is set up before.
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Data.SqlClient.SqlConnection).TypeHandle);
 			ITransaction transaction = DMServerInstance.GetNewTransaction();
 
 			// The caller receives a transaction that has already begun.
