@@ -1,3 +1,4 @@
+using System.Data;
 using cyteTra.Common;
 
 namespace cyteTra.MiddleTier
@@ -34,6 +35,17 @@ namespace cyteTra.MiddleTier
 
     internal class RelationCollectionMetadata : ReadOnlyListDictionary<string, IRelationMetadata>, IRelationCollectionMetadata
     {
+        internal RelationCollectionMetadata() { }
+
+        /// <summary>
+        /// A relation per child DataRelation of the entity's table, by relation name.
+        /// </summary>
+        internal RelationCollectionMetadata(DataTable table, IEntityMetadata parent, RootEntityMetadata root)
+        {
+            foreach (DataRelation dr in table.ChildRelations)
+                Add(new RelationMetadata(dr, parent, root));
+        }
+
         internal void Add(IRelationMetadata md)
         {
             _list.Add(md.Name, md);

@@ -134,9 +134,7 @@ namespace cyteTra.MiddleTier
             {
                 if (_relations == null)
                 {
-                    RelationCollectionMetadata relations = new RelationCollectionMetadata();
-                    foreach (DataRelation dr in _mainTable.ChildRelations)
-                        relations.Add(new RelationMetadata(dr, this, this));
+                    RelationCollectionMetadata relations = new RelationCollectionMetadata(_mainTable, this, this);
                     foreach (ChildEntityAttribute attr in Attributes<ChildEntityAttribute>())
                         relations.Add(new ExternalRelationMetadata(this, attr));
                     _relations = relations;
@@ -228,12 +226,7 @@ namespace cyteTra.MiddleTier
             get
             {
                 if (_relations == null)
-                {
-                    RelationCollectionMetadata relations = new RelationCollectionMetadata();
-                    foreach (DataRelation dr in _table.ChildRelations)
-                        relations.Add(new RelationMetadata(dr, this, _root));
-                    _relations = relations;
-                }
+                    _relations = new RelationCollectionMetadata(_table, this, _root);
                 return _relations;
             }
         }
