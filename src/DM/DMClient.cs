@@ -174,12 +174,10 @@ namespace cyteTra.DM
 				{
 					OnConnectionStatusChanged(false);
 				}
-				finally
-				{
-					// The thread waits 55 seconds between rounds, also after a failure; the first
-					// ping runs at once.
-					Thread.Sleep(PINGTEMP);
-				}
+				// The thread waits 55 seconds between rounds, also after a failure; the first
+				// ping runs at once. The wait is outside a finally block, where Mono could not
+				// end the thread when the program exits.
+				Thread.Sleep(PINGTEMP);
 				
 			}
 		}
