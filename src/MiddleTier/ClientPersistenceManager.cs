@@ -52,7 +52,6 @@ namespace cyteTra.MiddleTier
         public void CloseSession(Guid SessionID)
         {
             // This class doesnt hold session data
-            throw new Exception("The method or operation is not implemented.");
         }
 
         #endregion

@@ -133,6 +133,8 @@ namespace cyteTra.Tests
             IEntityListWrapper countries = MTServices.Instance["Country"].GetEntities(null);
             // The client persistence manager gives the same rows to every load.
             Assert.Equal(new[] { "DE", "FR" }, countries.ChildList.Select(c => c.Fields["Code"].Value));
+            IEntityListWrapper full = MTServices.Instance["Country"].GetEntitiesFull(null);
+            Assert.Equal(new[] { "DE", "FR" }, full.ChildList.Select(c => c.Fields["Code"].Value));
             countries.ChildList[0].Fields["Name"].Value = "Deutschland";
             Exception e = Assert.Throws<Exception>(() => countries.Save());
             Assert.Contains("read only", e.Message);
