@@ -67,7 +67,12 @@ namespace cyteTra.DM
 		/// </summary>
 		public event StaticTimeStamps UpdateStaticListsTimeStamps;
 
-		Thread t;
+		/// <summary>
+		/// The ping thread of the session; like the session it is shared by all instances, and
+		/// Logout ends it.
+		/// </summary>
+		static Thread t;
+		static readonly object pingLock = new object();
 
 		#endregion
 
@@ -124,8 +129,13 @@ namespace cyteTra.DM
 		public void Logout()
 		{
 			DMServerInstance.Logout();
-			// The session is over, so a later Login signs in again.
+			// The session is over, so a later Login signs in again, and its ping thread ends.
 			_sessionID = 0;
+			lock (pingLock)
+			{
+				t = null;
+				Monitor.PulseAll(pingLock);
+			}
 		}
 
 
@@ -150,11 +160,11 @@ namespace cyteTra.DM
 
 
 		/// <summary>
-		/// Ping the DM in loop to check connection status
+		/// Ping the DM in loop to check connection status, until Logout ends the session
 		/// </summary>
 		public void Ping()
 		{
-			while (true)
+			while (t == Thread.CurrentThread)
 			{
 				// A failure in the ping, the clock sync or the list refresh is reported as
 				// disconnected.
@@ -174,11 +184,13 @@ namespace cyteTra.DM
 				{
 					OnConnectionStatusChanged(false);
 				}
-				// The thread waits 55 seconds between rounds, also after a failure; the first
-				// ping runs at once. The wait is outside a finally block, where Mono could not
-				// end the thread when the program exits.
-				Thread.Sleep(PINGTEMP);
-				
+				// The thread waits 55 seconds between rounds, also after a failure, or until
+				// Logout; the first ping runs at once. The wait is outside a finally block, where
+				// Mono could not end the thread when the program exits.
+				lock (pingLock)
+					if (t == Thread.CurrentThread)
+						Monitor.Wait(pingLock, PINGTEMP);
+
 			}
 		}
 		#endregion
@@ -295,8 +307,11 @@ namespace cyteTra.DM
 			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(System.Data.SqlClient.SqlConnection).TypeHandle);
 			ITransaction transaction = DMServerInstance.GetNewTransaction();
 
-			// The caller receives a transaction that has already begun.
-			transaction.BeginTransaction();
+			// The caller receives a transaction that has already begun, or the error that kept
+			// it from beginning.
+			Exception error = transaction.BeginTransaction();
+			if (error != null)
+				throw error;
 			return transaction;
 		}
 

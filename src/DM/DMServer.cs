@@ -36,19 +36,19 @@ namespace cyteTra.DM
             int iOldSID = 0;
             bool isLoggedIn = false;
 
-            foreach (DictionaryEntry de in hInt2UserInfo)
+            lock (hInt2UserInfo)
             {
-                ui = (UserInfo)de.Value;
-                if (ui.sUserName == iid.Name)
+                foreach (DictionaryEntry de in hInt2UserInfo)
                 {
-                    isLoggedIn = true;
-                    iOldSID = (int)de.Key;
-                    break;
+                    ui = (UserInfo)de.Value;
+                    if (ui.sUserName == iid.Name)
+                    {
+                        isLoggedIn = true;
+                        iOldSID = (int)de.Key;
+                        break;
+                    }
                 }
-            }
 
-            lock (this)
-            {
                 if (isLoggedIn)
                 {
                     TimeSpan tsDelta = DateTime.Now - ui.tTime;
@@ -107,6 +107,7 @@ namespace cyteTra.DM
         public string GetInfo()
         {
             string sRet = string.Empty;
+            lock (hInt2UserInfo)
             foreach (DictionaryEntry de in hInt2UserInfo)
             {
                 UserInfo ud = (UserInfo)de.Value;
@@ -129,6 +130,7 @@ namespace cyteTra.DM
             System.Data.DataTable dtUsers = dsUsers.Tables[0];
             System.Data.DataTable dtDocs = dsUsers.Tables[1];
 
+            lock (hInt2UserInfo)
             foreach (DictionaryEntry deUser in hInt2UserInfo)
             {
                 UserInfo ud = (UserInfo)deUser.Value;
@@ -159,7 +161,7 @@ namespace cyteTra.DM
         /// </summary>
         public void Logout()
         {
-            lock (this)
+            lock (hInt2UserInfo)
             {
                 if (hInt2UserInfo.ContainsKey(SessionID))
                     DelUser(SessionID);
@@ -167,7 +169,7 @@ namespace cyteTra.DM
         }
         public void Logout(string sUserName)
         {
-            lock (this)
+            lock (hInt2UserInfo)
             {
                 foreach (DictionaryEntry de in hInt2UserInfo)
                     if (((UserInfo)de.Value).sUserName == sUserName)
@@ -180,7 +182,7 @@ namespace cyteTra.DM
 
         public void Ping()
         {
-            lock (this)
+            lock (hInt2UserInfo)
             {
                 if (hInt2UserInfo.ContainsKey(SessionID))
                 {
@@ -196,7 +198,7 @@ namespace cyteTra.DM
         /// </summary>
         public void LockDoc(string sEntityID, MiddleTier.ID iDocumentID)
         {
-            lock (this)
+            lock (hInt2UserInfo)
             {
                 if (!hInt2UserInfo.ContainsKey(SessionID))
                     throw new Exception(string.Format("User SID {0} is not logged in", SessionID));
@@ -227,7 +229,7 @@ namespace cyteTra.DM
         /// </summary>                
         public void UnlockDoc(string sEntityID, MiddleTier.ID iDocumentID, bool bUnlockIfMineOnly)
         {
-            lock (this)
+            lock (hInt2UserInfo)
             {
                 if (!hInt2UserInfo.ContainsKey(SessionID))
                     return;
@@ -374,6 +376,8 @@ namespace cyteTra.DM
             }
         }
 
+        // Static, so every instance (one a call when the server runs in-process) sees the same
+        // sessions; the calls lock the users table, not the instance.
         private static Hashtable hDocInfo2Int = new Hashtable(); // hashtable of DocumentInfo to int.
         private static Hashtable hInt2UserInfo = new Hashtable(); // hashtable of int to UserInfo
         private RandomNumberGenerator randGenerator = RandomNumberGenerator.Create(); // random number generator         

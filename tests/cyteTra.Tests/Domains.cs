@@ -15,7 +15,7 @@ namespace cyteTra.Tests
         static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         static Runner _database, _server, _alice, _bob;
 
-        static Runner Create(string name, string config)
+        public static Runner Create(string name, string config)
         {
             AppDomainSetup setup = new AppDomainSetup();
             setup.ApplicationBase = BaseDirectory;

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Data;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
+using System.Threading;
+using System.Threading.Tasks;
 using cyteTra.Common;
 using cyteTra.DM;
 using cyteTra.MiddleTier;
@@ -45,7 +47,11 @@ namespace cyteTra.Tests
         public void InProcessClientSignsInLocksAndAsksTheServer()
         {
             DMClient client = new DMClient();
+            Thread ping = null;
+            ManualResetEvent pinged = new ManualResetEvent(false);
+            client.ConnectionStatusChanged += (s, args) => { ping = Thread.CurrentThread; pinged.Set(); };
             client.Login("carol", "carol-secret");
+            Assert.True(pinged.WaitOne(10000));
             Assert.Equal("carol", client.UserName);
             client.LockDoc("Order", Document(3));
             Assert.Contains("Order\t3", server.GetInfo());
@@ -57,6 +63,21 @@ namespace cyteTra.Tests
             // The client keeps the answer it had; the server now refuses the ended session.
             Assert.True(client.CheckPermission("Orders.Edit"));
             Assert.False(server.CheckPermission("Orders.Edit"));
+            // The ping thread ends with the session, and another user can sign in.
+            Assert.True(ping.Join(5000));
+            client.Login("bob", "bob-secret");
+            Assert.Equal("bob", client.UserName);
+            Assert.Contains("bob\t", server.GetInfo());
+            client.Logout();
+        }
+
+        [Fact]
+        public void SessionsChangeWhileOthersReadWhoIsOn()
+        {
+            Action<string> churn = user => { for (int i = 0; i < 200; i++) { server.Login(user, user + "-secret"); server.Logout(user); } };
+            Action read = () => { for (int i = 0; i < 400; i++) server.GetInfo(); };
+            server.Login("bob", "bob-secret");
+            Parallel.Invoke(() => churn("alice"), () => churn("carol"), read, read);
         }
 
         [Fact]
