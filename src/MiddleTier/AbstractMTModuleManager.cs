@@ -32,6 +32,10 @@ namespace cyteTra.MiddleTier
         private void Initialize()
         {
             Assembly asm = this.GetType().Assembly;
+            // A rescan starts over, and the names from OnGetEntities are read again.
+            el.Clear();
+            tl.Clear();
+            _loaded = false;
             foreach (Type t in asm.GetExportedTypes())
             {
                 if (t.IsSubclassOf(typeof(DataSet)))

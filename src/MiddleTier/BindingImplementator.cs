@@ -218,7 +218,7 @@ namespace cyteTra.MiddleTier
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             if (view == null)
-                return null;
+                return new object[0].GetEnumerator();
             return view.GetEnumerator();
         }
 
@@ -433,11 +433,10 @@ namespace cyteTra.MiddleTier
                 try
                 {
                     IEntityBase rows = (IEntityBase)component;
-                    // A failed write is swallowed, so the field keeps its old value and binding
-                    // gets no error.
+                    // A value the field refuses reaches the binding as an error.
                     rows.Fields[columnDescr.Name].Value = value;
                 }
-                catch (Exception)
+                catch (NullReferenceException)
                 {
                     // Ignore null reference exception...
                 }

@@ -466,9 +466,9 @@ public class EntityBaseParam : CustomTypeDescriptor, IEntityBase{
 					return _fieldCollAdapter._dr[_columnName];
 				}
 				set {
-					// Assigning a value equal to the stored one raises no events. The comparison
-					// uses the stored value, which is DBNull for empty columns.
-					if (_fieldCollAdapter._dr[_columnName].Equals(value)) return;
+					// Assigning a value equal to the stored one raises no events. Empty columns hold
+					// DBNull, which null is compared as.
+					if (_fieldCollAdapter._dr[_columnName].Equals(value == null ? DBNull.Value : value)) return;
 					// While Changing handlers run, assignments to this field are ignored, so a
 					// handler cannot re-enter the setter.
 					if (_eventBlocked) return;
@@ -519,10 +519,11 @@ public class EntityBaseParam : CustomTypeDescriptor, IEntityBase{
 					foreach(Delegate dlg in _changing.GetInvocationList()){
 						try{ 
 							(dlg as FieldChangingEventHandler<object>)(this, eargs);
-							if(eargs.Cancel) return true;
+							if(eargs.Cancel){
+								_eventBlocked	= false;
+								return true;
+							}
 						}catch{
-						}finally{
-							_eventBlocked	= false;
 						}
 					}
 					_eventBlocked	= false;

@@ -265,6 +265,8 @@ namespace cyteTra.MiddleTier
 					}
 
 				}
+				// The deletes are saved, so later saves no longer visit these children.
+				deletedList.Clear();
 			}
 
 			internal virtual void OnSaving()
@@ -340,10 +342,11 @@ namespace cyteTra.MiddleTier
 
 			public void Clear()
 			{
-				// call our internal-remove function for all entities
-				while (this.Count > 0)
+				// call our internal-remove function for all entities; one that a handler keeps
+				// stays in the list
+				foreach (IEntityBase ieb in new List<IEntityBase>(this))
 				{
-					this.Remove((IEntityBase)this[0]);
+					this.Remove(ieb);
 				}
 			}
 
@@ -375,8 +378,8 @@ namespace cyteTra.MiddleTier
 				if (CollectionChanging != null)
 				{
 					// While handlers run, AddNew and Remove return without acting, so a handler
-					// cannot change the collection it is voting on; the flag is cleared in finally
-					// after each handler.
+					// cannot change the collection it is voting on; the flag is cleared once the
+					// handlers have voted.
 					_eventBlocked = true;
 					Delegate[] caller = CollectionChanging.GetInvocationList();
 					foreach (Delegate d in caller)
@@ -394,16 +397,13 @@ namespace cyteTra.MiddleTier
 							{
 								if (ecea != null)
 									ecea.Cancel = true;
+								_eventBlocked = false;
 								return true;
 							}
 						}
 						catch
 						{
 							// catched, swallowed
-						}
-						finally
-						{
-							_eventBlocked = false;
 						}
 					}
 					_eventBlocked = false;
@@ -493,9 +493,8 @@ namespace cyteTra.MiddleTier
 		internal override void DoDelete()
 		{
 			// para borrar a los childs, eliminamos de la coleccion
-			while (ChildList.Count > 0)
+			foreach (IEntityBase ieb in ChildList.ToList())
 			{
-				IEntityBase ieb = ChildList.ElementAt(0);
 				ChildList.Remove(ieb);
 			}
 			DoSave();

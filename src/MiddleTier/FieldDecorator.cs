@@ -53,7 +53,7 @@ namespace cyteTra.MiddleTier
                 return;
             
             FieldChangedEventArgs<T> args =
-                new FieldChangedEventArgs<T>(this, (T)e.OldValue);
+                new FieldChangedEventArgs<T>(this, e.OldValue == null || e.OldValue == DBNull.Value ? default(T) : (T)e.OldValue);
 
             foreach (Delegate del in _ValueChanged.GetInvocationList())
             {
@@ -68,6 +68,8 @@ namespace cyteTra.MiddleTier
         void field_ValueChanged(IField<object> source, FieldChangedEventArgs<object> e)
         {
             RaiseValueChanged(source, e);
+            if (_NonTypedValueChanged != null)
+                _NonTypedValueChanged(this, EventArgs.Empty);
         }           
         
         #endregion Protected Methods

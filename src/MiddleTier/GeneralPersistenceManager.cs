@@ -16,17 +16,22 @@ namespace cyteTra.MiddleTier
       ServerEntityManager sem;
       public DataSet GetData(IRootEntityMetadata metadata, DataSet dsParameters, bool Wrapped, Guid SessionID)
       {
-         // The entity manager is built from the metadata of the first call and then reused.
-         // Metadata from later calls only reaches the fallback manager.
-         if (sem == null)
+         // The entity manager is built from the call's metadata and kept while calls name the
+         // same entity, so CloseSession reaches the one that served the session.
+         ServerEntityManager sem;
+         lock (this)
          {
-            _metadata = metadata;
-            sem = new ServerEntityManager(_metadata);
+            if (this.sem == null || _metadata.Name != metadata.Name)
+            {
+               _metadata = metadata;
+               this.sem = new ServerEntityManager(_metadata);
+            }
+            sem = this.sem;
          }
-         if (Util.HasBODefined(_metadata, new List<string>())) //business classes defined for the entity
+         if (Util.HasBODefined(metadata, new List<string>())) //business classes defined for the entity
          {
             EntityBaseParam param = new EntityBaseParam();
-            param.metadata = _metadata;
+            param.metadata = metadata;
             // Only the first row of the first parameter table is used.
             param.SetData(dsParameters.Tables[0].Rows[0]);
             IEntityBase eb;

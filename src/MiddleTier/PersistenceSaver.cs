@@ -156,6 +156,9 @@ namespace cyteTra.MiddleTier
             UseSameConnection((SqlDataAdapter)adapters[tableNames[i]], connectionList);
          }
 
+         // The contexts are cleared and the shared connections closed also when a save fails.
+         try
+         {
          InitializeContext(connectionList);
 
          for (i = tableNames.Length - 1; i >= 0; i--)
@@ -220,8 +223,11 @@ namespace cyteTra.MiddleTier
                   adapter.Update(rows);
             }
          }
-
-         ClearContext(connectionList);
+         }
+         finally
+         {
+            ClearContext(connectionList);
+         }
 
          if (be != null)
             throw be;

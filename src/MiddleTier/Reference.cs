@@ -33,10 +33,11 @@ namespace cyteTra.MiddleTier {
 				return _entity;
 			}
 			// Assigning marks the reference as loaded, so a later read never overwrites the
-			// assigned entity with a database load.
+			// assigned entity with a database load. Null always clears the parent's key, which
+			// may be set while the reference was never loaded.
 			set {	
 				_referenceLoaded = true;
-				if (_entity == value)
+				if (_entity == value && value != null)
 					return;
 				if(_entity != null){
 					// A replacement must share the current entity's metadata; null is allowed and

@@ -72,6 +72,8 @@ namespace cyteTra.MiddleTier
 			catch (Exception ex) 
 			{
 				retE = ex;
+				try { conn.Close();	}
+				catch {}
 			}
 			return retE;
 			

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
@@ -33,6 +34,12 @@ namespace cyteTra.Tests
                 connection.Open();
                 return new SqlCommand(sql, connection).ExecuteScalar();
             }
+        }
+
+        // Established TCP connections to the stand-in's port 14331 (37FB).
+        static int OpenConnections()
+        {
+            return File.ReadAllLines("/proc/net/tcp").Count(line => line.Contains(":37FB 01"));
         }
 
         static IEntityBase NewOrder(string customer, params string[] products)
@@ -72,6 +79,14 @@ namespace cyteTra.Tests
                 }
                 return counts[0] + " " + counts[1];
             }));
+            // A transaction that cannot begin is an error, not a transaction: a program whose
+            // ConnectionRef names no connection.
+            if (mode != "local")
+                return;
+            string config = Path.Combine(Path.GetTempPath(), "cytetra-tests-notx.config");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cyteTra.Tests.dll.config"))
+                .Replace("\"ConnectionRef\" value=\"1\"", "\"ConnectionRef\" value=\"9\""));
+            Assert.Throws<InvalidOperationException>(() => Domains.Create("notx", config).Run(() => new DMClient().GetNewTransaction()));
         }
 
         [Theory, InlineData("local"), InlineData("remote")]
@@ -93,7 +108,7 @@ namespace cyteTra.Tests
         [Theory, InlineData("local"), InlineData("remote")]
         public void LoadedEntityIsEditedSavedAndDeletedWithItsChildren(string mode)
         {
-            Assert.Equal("2 coffee 0 0", In(mode, () =>
+            Assert.Equal("2 1 coffee 0 0", In(mode, () =>
             {
                 IEntityBase order = NewOrder("Bea", "tea", "cake");
                 order.Save();
@@ -104,6 +119,11 @@ namespace cyteTra.Tests
                 lines[0].Fields["Product"].Value = "coffee";
                 lines.Remove(lines[1]);
                 loaded.Save();
+                // A later save visits only the line edited since.
+                OrderLine.Saved = 0;
+                lines[0].Fields["Quantity"].Value = 3;
+                loaded.Save();
+                count += " " + OrderLine.Saved;
                 IEntityBase again = Find(id);
                 string product = (string)again.Relations["Orders_OrderLines"].Entities.Single().Fields["Product"].Value;
                 again.Delete();
@@ -219,6 +239,11 @@ namespace cyteTra.Tests
             {
                 IEntityBase order = NewOrder("Fay", "tea", "none", "none");
                 SqlException first = Assert.Throws<SqlException>(() => order.Save());
+                // A failed save closes the connections it opened.
+                int open = OpenConnections();
+                for (int i = 0; i < 3; i++)
+                    Assert.Throws<SqlException>(() => NewOrder("Fay", "none").Save());
+                Assert.Equal(open, OpenConnections());
                 // Items come before their shipment by the save order, so each fails alone.
                 IEntityBase shipment = MTServices.Instance["Shipment"].CreateNew();
                 shipment.Fields["ShipmentNo"].Value = AppDomain.CurrentDomain.FriendlyName.Length;

@@ -68,6 +68,12 @@ namespace cyteTra.Tests
 
     public class OrderLine : EntityBase
     {
+        public static int Saved;
+
+        protected override void OnSaved()
+        {
+            Saved++;
+        }
     }
 
     [EntityName("Customer"), MainDataTable("Customers"), Parameters(typeof(CustomerParamDS)), BOClass(typeof(CustomerBO))]

@@ -5,6 +5,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
 using cyteTra.Common;
 using cyteTra.MiddleTier;
 using cyteTra.Persistence;
@@ -29,6 +30,9 @@ namespace cyteTra.Tests
             IMTModuleManager module = new TestModuleManager();
             module.BOServerName = "local";
             Assert.Equal(new[] { "Country", "Customer", "Note", "Order", "RushOrder", "Shipment" }, module.EntityList.OrderBy(n => n));
+            // Another server name rescans the assembly.
+            module.BOServerName = "tcp://127.0.0.1:18086/DMServer";
+            Assert.Equal(6, module.EntityList.Count());
             Exception e = Assert.Throws<Exception>(() => MTServices.Instance["Invoice"]);
             Assert.Contains("Invoice", e.Message);
         }
@@ -47,6 +51,9 @@ namespace cyteTra.Tests
 
             customer.Value = "Nobody";
             Assert.Equal("Ann", customer.Value);
+            // While the handlers vote, a later one's write to the field is ignored.
+            bool written = false;
+            customer.Changing += (f, e) => { if (!written) { written = true; customer.Value = "Eve"; } };
             customer.Value = "Bob";
             Assert.Equal("Ann", oldValue);
 
@@ -55,6 +62,11 @@ namespace cyteTra.Tests
             order.References["Customer"].Entity = company;
             Assert.Equal(company.Fields["CustomerID"].Value, order.Fields["CustomerID"].Value);
             company.Fields["Name"].Value = "Bob Ltd";
+            // Null clears the key also where the reference was never loaded.
+            IEntityBase other = NewOrder();
+            other.Fields["CustomerID"].Value = 7;
+            other.References["Customer"].Entity = null;
+            Assert.Equal(DBNull.Value, other.Fields["CustomerID"].Value);
             Assert.Equal(new[] { ChangeReason.FieldChanged, ChangeReason.RelationChanged, ChangeReason.FieldChanged, ChangeReason.ReferenceChanged }, reasons.ToArray());
 
             // An entity-level cancel also stops the field.
@@ -69,12 +81,16 @@ namespace cyteTra.Tests
             IEntityBase order = NewOrder();
             FieldDecorator<string> customer = new FieldDecorator<string>(order.Fields["Customer"]);
             Assert.Null(customer.Value);
-            customer.Value = "Ann";
-            string oldValue = null;
+            string oldValue = "none";
+            int changes = 0;
             customer.Changed += (f, e) => oldValue = e.OldValue;
+            customer.ValueChanged += (f, e) => changes++;
+            customer.Value = "Ann";
+            Assert.Null(oldValue);
             customer.Value = "Bob";
             Assert.Equal("Bob", customer.Value);
             Assert.Equal("Ann", oldValue);
+            Assert.Equal(2, changes);
             customer.Changing += (f, e) => e.Cancel = e.ProposedValue == "Carl";
             customer.Value = "Carl";
             Assert.Equal("Bob", order.Fields["Customer"].Value);
@@ -103,6 +119,9 @@ namespace cyteTra.Tests
             BindingDecorator decorator = new BindingDecorator(lines);
             decorator.SetColumnDescriptors(new[] { new ColumnDescriptor("P", "Product", "Product", 20) });
             Assert.Equal("P", ((ITypedList)decorator).GetItemProperties(null)[0].Name);
+            BindingImplementator unbound = new BindingImplementator(lines);
+            unbound.View = null;
+            Assert.Empty(unbound);
         }
 
         [Fact]
@@ -125,6 +144,17 @@ namespace cyteTra.Tests
             Assert.Single(view);
             Assert.False(view.ContainsValue(first));
             Assert.Equal(0, view.IndexOf(lines[0]));
+
+            // While the handlers vote, a later one cannot change the collection; Clear leaves the
+            // entity that a handler keeps.
+            IEntityBase kept = lines[0];
+            bool added = false;
+            lines.CollectionChanging += (s, e) => { if (!added) { added = true; lines.AddNew(); } };
+            lines.CollectionChanging += (s, e) => e.Cancel = e.Value == kept;
+            lines.AddNew();
+            Assert.Equal(2, lines.Count);
+            Assert.True(Task.Run(() => lines.Clear()).Wait(5000));
+            Assert.Same(kept, lines.Single());
         }
 
         [Fact]
@@ -138,6 +168,11 @@ namespace cyteTra.Tests
             countries.ChildList[0].Fields["Name"].Value = "Deutschland";
             Exception e = Assert.Throws<Exception>(() => countries.Save());
             Assert.Contains("read only", e.Message);
+            // Deleting the list leaves the rows that a handler keeps.
+            IEntityListWrapper kept = MTServices.Instance["Country"].GetEntities(null);
+            kept.ChildList.CollectionChanging += (s, args) => args.Cancel = true;
+            Assert.True(Task.Run(() => kept.Delete()).Wait(5000));
+            Assert.Equal(2, kept.ChildList.Count);
         }
 
         [Fact]
