@@ -107,9 +107,10 @@ namespace cyteTra.Persistence
          return rt;
       }
       /// <summary>
-      /// Static, so all instances share the sessions. Each session id holds one connection.
+      /// Static, so all instances share the sessions, and synchronized, since they serve calls at
+      /// the same time. Each session id holds one connection.
       /// </summary>
-      private static Hashtable htConnections = new Hashtable();
+      private static Hashtable htConnections = Hashtable.Synchronized(new Hashtable());
 
       internal Exception Save(DataSet dsData, out DataSet dsOut, IRootEntityMetadata metadata)
       {
@@ -138,6 +139,10 @@ namespace cyteTra.Persistence
          if (selectSql.Trim() == string.Empty )//when protectionlayer don't pass save directive, don't load. 
             return;
 
+         // A connection that is not the session's is closed in the finally below, also when opening
+         // it, writing its context or binding the parameters fails.
+         try
+         {
          if (sessionID != Guid.Empty)
          {
             // The first call of a session stores this connection, opens it and writes the context
@@ -174,8 +179,6 @@ namespace cyteTra.Persistence
          for (int i = 0; i < tableNames.Length; i++)
             da.TableMappings.Add("Table" + (i == 0 ? "" : i.ToString()), tableNames[i]);
 
-         try
-         {
             da.Fill(dsData);
          }
          finally
