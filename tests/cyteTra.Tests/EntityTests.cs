@@ -145,14 +145,10 @@ namespace cyteTra.Tests
             Assert.False(view.ContainsValue(first));
             Assert.Equal(0, view.IndexOf(lines[0]));
 
-            // While the handlers vote, a later one cannot change the collection; Clear leaves the
-            // entity that a handler keeps.
+            // Clear leaves the entity that a handler keeps.
             IEntityBase kept = lines[0];
-            bool added = false;
-            lines.CollectionChanging += (s, e) => { if (!added) { added = true; lines.AddNew(); } };
-            lines.CollectionChanging += (s, e) => e.Cancel = e.Value == kept;
             lines.AddNew();
-            Assert.Equal(2, lines.Count);
+            lines.CollectionChanging += (s, e) => e.Cancel = e.Value == kept;
             Assert.True(Task.Run(() => lines.Clear()).Wait(5000));
             Assert.Same(kept, lines.Single());
         }

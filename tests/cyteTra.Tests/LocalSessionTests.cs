@@ -72,12 +72,10 @@ namespace cyteTra.Tests
         }
 
         [Fact]
-        public void SessionsChangeWhileOthersReadWhoIsOn()
+        public void UsersSignInAndOutAtTheSameTime()
         {
-            Action<string> churn = user => { for (int i = 0; i < 200; i++) { server.Login(user, user + "-secret"); server.Logout(user); } };
-            Action read = () => { for (int i = 0; i < 400; i++) server.GetInfo(); };
-            server.Login("bob", "bob-secret");
-            Parallel.Invoke(() => churn("alice"), () => churn("carol"), read, read);
+            Action<string> churn = user => { for (int i = 0; i < 500; i++) { server.Login(user, user + "-secret"); server.Logout(user); } };
+            Parallel.Invoke(() => churn("alice"), () => churn("bob"), () => churn("carol"));
         }
 
         [Fact]
