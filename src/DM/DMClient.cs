@@ -71,8 +71,8 @@ namespace cyteTra.DM
 		/// The ping thread of the session; like the session it is shared by all instances, and
 		/// Logout ends it.
 		/// </summary>
-		static Thread t;
-		static readonly object pingLock = new object();
+		static Thread _pingThread;
+		static readonly object _pingLock = new object();
 
 		#endregion
 
@@ -93,10 +93,10 @@ namespace cyteTra.DM
 			sUserName = userName;
 			_sessionID = DMServerInstance.Login(userName, password);
 
-			t = new Thread(new ThreadStart(this.Ping));
+			_pingThread = new Thread(new ThreadStart(this.Ping));
 			// A background thread does not keep the process alive on exit.
-			t.IsBackground = true;
-			t.Start();
+			_pingThread.IsBackground = true;
+			_pingThread.Start();
 
 		}
 
@@ -116,9 +116,9 @@ namespace cyteTra.DM
 				sUserName = (string)Credentials["UserName"];
 			_sessionID = DMServerInstance.Login(Credentials);
 
-				t = new Thread(new ThreadStart(this.Ping));
-				t.IsBackground = true;
-				t.Start();
+				_pingThread = new Thread(new ThreadStart(this.Ping));
+				_pingThread.IsBackground = true;
+				_pingThread.Start();
 
 		}
 
@@ -131,10 +131,10 @@ namespace cyteTra.DM
 			DMServerInstance.Logout();
 			// The session is over, so a later Login signs in again, and its ping thread ends.
 			_sessionID = 0;
-			lock (pingLock)
+			lock (_pingLock)
 			{
-				t = null;
-				Monitor.PulseAll(pingLock);
+				_pingThread = null;
+				Monitor.PulseAll(_pingLock);
 			}
 		}
 
@@ -164,7 +164,7 @@ namespace cyteTra.DM
 		/// </summary>
 		public void Ping()
 		{
-			while (t == Thread.CurrentThread)
+			while (_pingThread == Thread.CurrentThread)
 			{
 				// A failure in the ping, the clock sync or the list refresh is reported as
 				// disconnected.
@@ -187,9 +187,9 @@ namespace cyteTra.DM
 				// The thread waits 55 seconds between rounds, also after a failure, or until
 				// Logout; the first ping runs at once. The wait is outside a finally block, where
 				// Mono could not end the thread when the program exits.
-				lock (pingLock)
-					if (t == Thread.CurrentThread)
-						Monitor.Wait(pingLock, PINGTEMP);
+				lock (_pingLock)
+					if (_pingThread == Thread.CurrentThread)
+						Monitor.Wait(_pingLock, PINGTEMP);
 
 			}
 		}
@@ -278,10 +278,7 @@ namespace cyteTra.DM
 			// nothing is kept between calls.
 			get
 			{
-				IDMServer dmServer;
-                dmServer = (IDMServer)createInstance(DMSERVER);
-
-				return dmServer;
+				return (IDMServer)createInstance(DMSERVER);
 			}
 		}
 
@@ -335,7 +332,7 @@ namespace cyteTra.DM
 					TimeZone.CurrentTimeZone.GetUtcOffset(System.DateTime.Now)));
 			}
 			
-				// The remoting server is not local
+				// The remoting server is local
 			if (!_defaultServer.ToLower().StartsWith("tcp") && !(_defaultServer.ToLower().StartsWith("http")))
 			{
 				Assembly assembly = GetType().Assembly;

@@ -68,9 +68,7 @@ namespace cyteTra.DM
                     iSID = NextSessionID();
 
                 // new user login, create a new session id & start filling the user info data
-                UserInfo uinf = new UserInfo(iid.Name, DateTime.Now, iid);
-
-                hInt2UserInfo[iSID] = uinf;
+                hInt2UserInfo[iSID] = new UserInfo(iid.Name, DateTime.Now, iid);
                 return iSID;
             }
         }
@@ -113,11 +111,11 @@ namespace cyteTra.DM
                 UserInfo ud = (UserInfo)de.Value;
                 sRet += ud.sUserName + "\t" + de.Key + "\t" + ud.tTime.ToString() + "\n";
 
-                foreach (DictionaryEntry de1 in hDocInfo2Int)
+                foreach (DictionaryEntry deDoc in hDocInfo2Int)
                 {
-                    if ((int)de1.Value == (int)de.Key)
+                    if ((int)deDoc.Value == (int)de.Key)
                     {
-                        DocumentInfo di = (DocumentInfo)de1.Key;
+                        DocumentInfo di = (DocumentInfo)deDoc.Key;
                         sRet += di.sEntityID + "\t" + di.iDocumentID.ToString() + "\n";
                     }
                 }
@@ -207,16 +205,16 @@ namespace cyteTra.DM
                     hDocInfo2Int[di] = SessionID;
                 else
                 {
-                    int iExsistintSid = (int)hDocInfo2Int[di];
-                    if (iExsistintSid == SessionID) return; // document is already locked by him
-                    if (hInt2UserInfo.ContainsKey(iExsistintSid))
+                    int iExistingSid = (int)hDocInfo2Int[di];
+                    if (iExistingSid == SessionID) return; // document is already locked by him
+                    if (hInt2UserInfo.ContainsKey(iExistingSid))
                     {
                         TimeSpan tsDelta = DateTime.Now - (
-                            (UserInfo)hInt2UserInfo[iExsistintSid]).tTime;
+                            (UserInfo)hInt2UserInfo[iExistingSid]).tTime;
                         if (Math.Round(tsDelta.TotalSeconds) <= TIMEOUTDOC)
                             throw new DocumentLockedException(
                                 string.Format("The document is locked by {0} !",
-                                ((UserInfo)hInt2UserInfo[iExsistintSid]).sUserName));
+                                ((UserInfo)hInt2UserInfo[iExistingSid]).sUserName));
                     }
 
                     // document was not locked or timeout has expired
@@ -302,7 +300,7 @@ namespace cyteTra.DM
                 foreach (DictionaryEntry de in hDocInfo2Int)
                 {
                     if ((int)de.Value == sessionID)
-                        al.Add((DocumentInfo)de.Key);
+                        al.Add(de.Key);
                 }
 
                 foreach (DocumentInfo di in al)
