@@ -21,8 +21,8 @@ namespace cyteTra.MiddleTier
         /// Caches one manager per entity name. The keys are case-sensitive.
         /// </summary>
         private Dictionary<string, IEntityManager> _dict = new Dictionary<string, IEntityManager>(2);
-        private List<string> el = new List<string>();
-        private Dictionary<string, Type> tl = new Dictionary<string, Type>();
+        private List<string> _entityNames = new List<string>();
+        private Dictionary<string, Type> _entityTypes = new Dictionary<string, Type>();
         private bool _loaded = false;
         /// <summary>
         /// Registers every exported DataSet subclass in the concrete manager's assembly that has an
@@ -33,8 +33,8 @@ namespace cyteTra.MiddleTier
         {
             Assembly asm = this.GetType().Assembly;
             // A rescan starts over, and the names from OnGetEntities are read again.
-            el.Clear();
-            tl.Clear();
+            _entityNames.Clear();
+            _entityTypes.Clear();
             _loaded = false;
             foreach (Type t in asm.GetExportedTypes())
             {
@@ -44,9 +44,9 @@ namespace cyteTra.MiddleTier
                         t.GetCustomAttributes(typeof(EntityNameAttribute), false);
                     if (attrs.Length > 0)
                     {
-                        el.Add(attrs[0].EntityName);
+                        _entityNames.Add(attrs[0].EntityName);
                         // Dictionary.Add throws if a name is already registered.
-                        tl.Add(attrs[0].EntityName, t);
+                        _entityTypes.Add(attrs[0].EntityName, t);
                     }
                    
                 }
@@ -77,9 +77,9 @@ namespace cyteTra.MiddleTier
                     string[] internalList = OnGetEntities();
                     // A null result adds nothing.
                     if (internalList != null)
-                        el.AddRange(internalList);
+                        _entityNames.AddRange(internalList);
                 }
-                return el;
+                return _entityNames;
             }
         }
 
@@ -103,11 +103,11 @@ namespace cyteTra.MiddleTier
                     return _dict[EntityName];
 
                 // Only names found by scanning the assembly can be created.
-                if (!tl.ContainsKey(EntityName))
+                if (!_entityTypes.ContainsKey(EntityName))
                     throw new Exception(
                         "Cannot find Entity with the name : " + EntityName);
 
-                IEntityManager val = new ClientEntityManager(tl[EntityName]);
+                IEntityManager val = new ClientEntityManager(_entityTypes[EntityName]);
                 _dict[EntityName] = val;
                 return val;
             }

@@ -21,8 +21,8 @@ namespace cyteTra.MiddleTier
       /// </summary>
       private void Init()
       {
-         tpParams = (System.Type)_metadata.Parameter.DTO;
-         tpData = (System.Type)_metadata.DTO;
+         tpParams = _metadata.Parameter.DTO;
+         tpData = _metadata.DTO;
       }
 
       public DataSet GetData(IRootEntityMetadata metadata, DataSet dsParameters, bool Wrapped, Guid sessionID)

@@ -165,11 +165,11 @@ namespace cyteTra.MiddleTier
 		public IEntityListWrapper GetEntitiesFull(IEntityBase icob)
 		{
 			Guid sessionID = System.Guid.NewGuid();
-			EntityBaseWrapper eecb = null;
+			EntityBaseWrapper wrapper = null;
 			try
 			{
                 
-                eecb = (EntityBaseWrapper)GetEntities(icob, sessionID);
+                wrapper = (EntityBaseWrapper)GetEntities(icob, sessionID);
 
 			}
 			finally
@@ -177,7 +177,7 @@ namespace cyteTra.MiddleTier
 				//Guarantee to close session if anything goes wrong.
 				this.PersistenceManager.CloseSession(sessionID);
 			}
-			return eecb;
+			return wrapper;
 			
 
 		}
@@ -191,11 +191,11 @@ namespace cyteTra.MiddleTier
 			DataSet ds = OnGetData(icob, true, sessionID);
 			if(ds == null)
 				return null;
-			EntityBaseWrapper ee = CreateEntityCollection(ds);
-			ee._sessionID = sessionID;
-			ee.InternalOnGet();// maybe pass paramters if it needs to do stuff
+			EntityBaseWrapper wrapper = CreateEntityCollection(ds);
+			wrapper._sessionID = sessionID;
+			wrapper.InternalOnGet();// maybe pass paramters if it needs to do stuff
 			//like arriba method call invocation
-			return ee;
+			return wrapper;
 		}
 #endregion
 
@@ -223,9 +223,9 @@ namespace cyteTra.MiddleTier
 		}
 
 		internal EntityBaseWrapper CreateEntityCollection(System.Data.DataSet dsData){
-			EntityBaseWrapper ebH = new EntityBaseWrapper(dsData, this);
-			ebH.IsRoot = true;
-			return ebH;
+			EntityBaseWrapper wrapper = new EntityBaseWrapper(dsData, this);
+			wrapper.IsRoot = true;
+			return wrapper;
 		}
 
         

@@ -265,8 +265,8 @@ namespace cyteTra.MiddleTier
 
         public event ListChangedEventHandler ListChanged
         {
-            add { onListChanged = (ListChangedEventHandler)Delegate.Combine(onListChanged, value); }
-            remove { onListChanged = (ListChangedEventHandler)Delegate.Remove(onListChanged, value); }
+            add { onListChanged += value; }
+            remove { onListChanged -= value; }
         }
 
         object IBindingList.AddNew()
@@ -276,8 +276,7 @@ namespace cyteTra.MiddleTier
 
             // The new row is created by the collection. Any notification about it comes through
             // the collection's CollectionChanged event.
-            IEntityBase val = view.AddNew();
-            return val;
+            return view.AddNew();
         }
 
         bool IBindingList.IsSorted
@@ -341,11 +340,11 @@ namespace cyteTra.MiddleTier
             {
                 try
                 {
-                    IEntityBase rows = (IEntityBase)component;
+                    IEntityBase entity = (IEntityBase)component;
                     // Values are looked up by the column's Name, while the property Name seen by
                     // binding is the column's Key. Both must match for a column to show data. Any
                     // failure, including an unknown field or a null component, yields null.
-                    return rows.Fields[columnDescr.Name].Value;
+                    return entity.Fields[columnDescr.Name].Value;
                 }
                 catch (Exception)
                 {
@@ -356,8 +355,8 @@ namespace cyteTra.MiddleTier
             public override void SetValue(object component, object value)
             {
                 
-                IEntityBase rows = (IEntityBase)component;
-                rows.Fields[columnDescr.Name].Value = value;
+                IEntityBase entity = (IEntityBase)component;
+                entity.Fields[columnDescr.Name].Value = value;
             }
             public override Type PropertyType
             {
@@ -432,9 +431,9 @@ namespace cyteTra.MiddleTier
             {
                 try
                 {
-                    IEntityBase rows = (IEntityBase)component;
+                    IEntityBase entity = (IEntityBase)component;
                     // A value the field refuses reaches the binding as an error.
-                    rows.Fields[columnDescr.Name].Value = value;
+                    entity.Fields[columnDescr.Name].Value = value;
                 }
                 catch (NullReferenceException)
                 {

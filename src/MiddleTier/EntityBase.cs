@@ -132,12 +132,11 @@ namespace cyteTra.MiddleTier {
          // ready before this record's row is written.
          BeforeSaveMe();
 
-         Exception ex = null;
          DataSet  localDsData;
          
          // The flag tells the manager whether this record is itself a list wrapper; it returns the
          // saved data in a separate data set, which may be the same instance as dsData.
-         ex = entityManager.SaveEntity(this, out localDsData, this is IEntityListWrapper);
+         Exception ex = entityManager.SaveEntity(this, out localDsData, this is IEntityListWrapper);
             
          if (ex != null) {
             // On failure the returned rows are still merged back, with the flag set to true,
@@ -216,14 +215,14 @@ namespace cyteTra.MiddleTier {
 
          if (_tableAdapter != null) {
             EntityChangedEventArgs<T> e = new EntityChangedEventArgs<T>(this, args, reason);
-            (_tableAdapter as EntityBaseWrapper.TableAdapter).entityChanged<T>(this, e);
+            _tableAdapter.entityChanged<T>(this, e);
          }
       }
 
       protected void setChanging<T>(IBaseChangingEventArgs<T> args, ChangeReason reason) {
          if (_tableAdapter != null) {
             EntityChangingEventArgs<T> e = new EntityChangingEventArgs<T>(this, args, reason);
-            (_tableAdapter as EntityBaseWrapper.TableAdapter).entityChanging<T>(this, e);
+            _tableAdapter.entityChanging<T>(this, e);
             // A cancel from the owning collection is copied back into the caller's arguments, so a
             // parent can veto a child's edit.
             if (e.Cancel) {

@@ -312,7 +312,7 @@ namespace cyteTra.MiddleTier
 				this._dataTable.Rows.Add(dr);
 
 				// create an entity object from row
-				IEntityBase ieb = (IEntityBase)AddNewRow(dr, true);
+				IEntityBase ieb = AddNewRow(dr, true);
 
 				RaiseCollectionChanged<object>(ieb, CollectionChangeType.Add, this.Count - 1, null);
 				return ieb;

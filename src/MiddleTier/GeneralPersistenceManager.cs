@@ -52,20 +52,19 @@ namespace cyteTra.MiddleTier
 
       public Exception SaveData(IRootEntityMetadata metadata, DataSet dsData, out DataSet dsOut, bool wrapped)
       {
-         IRootEntityMetadata rootMetadata = metadata;
-         ServerEntityManager sem = new ServerEntityManager(rootMetadata);
-         if (!Util.HasBODefined(rootMetadata, new List<string>()))
+         ServerEntityManager sem = new ServerEntityManager(metadata);
+         if (!Util.HasBODefined(metadata, new List<string>()))
             return sem.PersistenceManager.SaveData(metadata, dsData, out dsOut, wrapped);
-         EntityBase ptEntityBase;
+         EntityBase rootEntity;
          if (wrapped)
-            ptEntityBase = sem.CreateEntityCollection(dsData);
+            rootEntity = sem.CreateEntityCollection(dsData);
          else
-            ptEntityBase = sem.CreateRootEntity(dsData.Tables[rootMetadata.MainDataTable]);
+            rootEntity = sem.CreateRootEntity(dsData.Tables[metadata.MainDataTable]);
          // Marked as changed so that Save treats the root as changed.
-         ptEntityBase._changed = true;
+         rootEntity._changed = true;
          try
          {
-            ptEntityBase.Save();
+            rootEntity.Save();
          }
          catch (Exception exception)
          {
@@ -73,7 +72,7 @@ namespace cyteTra.MiddleTier
             dsOut = dsData;
             return exception;
          }
-         dsOut = ptEntityBase.GetDataSet();
+         dsOut = rootEntity.GetDataSet();
          return null;
       }
 

@@ -35,9 +35,9 @@ namespace cyteTra.MiddleTier
 
       #region IReadOnlyDictionary<TKey,TValue> Members
 
-      public TValue this[TKey t]
+      public TValue this[TKey key]
       {
-         get { return _list[t]; }
+         get { return _list[key]; }
       }
 
       public int Count

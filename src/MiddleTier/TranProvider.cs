@@ -11,19 +11,19 @@ namespace cyteTra.MiddleTier
 		public static TransactionProvider GetTransactionProvider()
 		{
 
-			TransactionProvider tpvdr = null;
+			TransactionProvider provider = null;
 			try
 			{
 				// The type name comes from the TransactionProvider app setting and is looked up
 				// only in this assembly.
-				Type tpvdrType = Assembly.GetExecutingAssembly().GetType(ConfigurationManager.ServiceAppSettings["TransactionProvider"]);
-				tpvdr =(TransactionProvider)Activator.CreateInstance(tpvdrType);
+				Type providerType = Assembly.GetExecutingAssembly().GetType(ConfigurationManager.ServiceAppSettings["TransactionProvider"]);
+				provider =(TransactionProvider)Activator.CreateInstance(providerType);
 			}
 			catch
 			{
-				tpvdr = new NotImplementedTransactionProvider();
+				provider = new NotImplementedTransactionProvider();
 			}
-			return tpvdr;
+			return provider;
 
 		}
 	}
