@@ -34,30 +34,27 @@ namespace cyteTra.Persistence
          // Unknown or already closed sessions are ignored.
          if (!htConnections.ContainsKey(sessionID))
             return;
-         SqlConnection evConnection = (SqlConnection)htConnections[sessionID];
-         if (evConnection.State == ConnectionState.Open)
-            evConnection.Close();
+         SqlConnection connection = (SqlConnection)htConnections[sessionID];
+         if (connection.State == ConnectionState.Open)
+            connection.Close();
          htConnections.Remove(sessionID);
       }
       internal Exception InternalSaveData(IRootEntityMetadata metadata, DataSet dsData, out DataSet dsOut)
       {
-         Exception exception = null;
-         dsOut = null;
-         exception = Save(dsData, out dsOut, metadata);
-         return exception;
+         return Save(dsData, out dsOut, metadata);
       }
 
       internal DataSet InternalGetData(IRootEntityMetadata metadata, DataSet dsParameters, Guid sessionID)
       {
          object[] att = this.GetType().GetCustomAttributes(typeof(LoggedAttribute), true);
 
-         DataSet rt = (DataSet)Activator.CreateInstance(tpData, true);
-         ContextData c = CallContext.GetData("ContextData") as ContextData;
+         DataSet result = (DataSet)Activator.CreateInstance(tpData, true);
+         ContextData contextData = CallContext.GetData("ContextData") as ContextData;
          // Offsets are compared by hours and minutes only. Example: with a context offset of +5:00
          // and a server offset of +1:00, parameter dates move 4 hours forward before the query,
          // and loaded dates move 4 hours back afterwards.
          TimeSpan timespan = System.TimeZone.CurrentTimeZone.GetUtcOffset(System.DateTime.Now);
-         if (c != null && (timespan.Hours != c.timespan.Hours || timespan.Minutes != c.timespan.Minutes))
+         if (contextData != null && (timespan.Hours != contextData.timespan.Hours || timespan.Minutes != contextData.timespan.Minutes))
          {
             foreach (DataTable parameterTable in dsParameters.Tables)
             {
@@ -72,20 +69,20 @@ namespace cyteTra.Persistence
                         bool isNotWritable = row.Table.Columns[i].ReadOnly;
                         if (isNotWritable)
                            row.Table.Columns[i].ReadOnly = false;
-                        row[i] = ((DateTime)row[i]).AddHours(c.timespan.Hours - timespan.Hours);
-                        row[i] = ((DateTime)row[i]).AddMinutes(c.timespan.Minutes - timespan.Minutes);
+                        row[i] = ((DateTime)row[i]).AddHours(contextData.timespan.Hours - timespan.Hours);
+                        row[i] = ((DateTime)row[i]).AddMinutes(contextData.timespan.Minutes - timespan.Minutes);
                         row.Table.Columns[i].ReadOnly = isNotWritable;
                      }
                   }
                }
             }
          }
-         FillData(dsParameters, rt, metadata, sessionID);
-         if (c != null && (timespan.Hours != c.timespan.Hours || timespan.Minutes != c.timespan.Minutes))
+         FillData(dsParameters, result, metadata, sessionID);
+         if (contextData != null && (timespan.Hours != contextData.timespan.Hours || timespan.Minutes != contextData.timespan.Minutes))
          {
-            foreach (DataTable parameterTable in rt.Tables)
+            foreach (DataTable table in result.Tables)
             {
-               foreach (DataRow row in parameterTable.Rows)
+               foreach (DataRow row in table.Rows)
                {
                   for (int i = 0; i < row.ItemArray.Length; i++)
                   {
@@ -94,17 +91,17 @@ namespace cyteTra.Persistence
                         bool isNotWritable = row.Table.Columns[i].ReadOnly;
                         if (isNotWritable)
                            row.Table.Columns[i].ReadOnly = false;
-                        row[i] = ((DateTime)row[i]).AddHours(timespan.Hours - c.timespan.Hours);
-                        row[i] = ((DateTime)row[i]).AddMinutes(timespan.Minutes - c.timespan.Minutes);
+                        row[i] = ((DateTime)row[i]).AddHours(timespan.Hours - contextData.timespan.Hours);
+                        row[i] = ((DateTime)row[i]).AddMinutes(timespan.Minutes - contextData.timespan.Minutes);
                         row.Table.Columns[i].ReadOnly = isNotWritable;
                      }
                   }
                }
             }
             // Accepts the shift so the adjusted dates do not leave the rows marked as modified.
-            rt.AcceptChanges();
+            result.AcceptChanges();
          }
-         return rt;
+         return result;
       }
       /// <summary>
       /// Static, so all instances share the sessions, and synchronized, since they serve calls at
