@@ -493,10 +493,7 @@ namespace cyteTra.MiddleTier
 		internal override void DoDelete()
 		{
 			// para borrar a los childs, eliminamos de la coleccion
-			foreach (IEntityBase ieb in ChildList.ToList())
-			{
-				ChildList.Remove(ieb);
-			}
+			ChildList.Clear();
 			DoSave();
 		}
 
